@@ -1,0 +1,7 @@
+namespace ABSClient
+{
+  public interface IApp
+  {
+    void InitializeComponent();
+  }
+}
