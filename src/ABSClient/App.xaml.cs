@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ABSClient
+{
+    public partial class App : Application, IApp
+    {
+    }
+}
