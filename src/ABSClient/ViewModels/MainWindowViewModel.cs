@@ -174,7 +174,9 @@ namespace ABSClient.ViewModels
                 {
                     byte cid = 0x21;
                     byte[] pdat = { 0xFA };
-                    if (isConnected)
+                    // 串口正被其他收发占用时跳过本次
+                    if (isConnected && System.Threading.Monitor.TryEnter(SerialPortUtil.locker))
+                    try
                     {
                         SerialPortUtil.sendCommand(cid, pdat);
                         SerialPortUtil.ready = false;
@@ -231,6 +233,10 @@ namespace ABSClient.ViewModels
                             System.Console.WriteLine(e.Message);
                             System.Console.WriteLine(e.StackTrace);
                         }
+                    }
+                    finally
+                    {
+                        System.Threading.Monitor.Exit(SerialPortUtil.locker);
                     }
                 });
             });
@@ -304,6 +310,7 @@ namespace ABSClient.ViewModels
             // 开始测量
             dataMeasureCommand = new DelegateCommand(() =>
             {
+                lock (SerialPortUtil.locker)
                 if (SerialPortUtil.connect != null)
                     if (SerialPortUtil.connect.IsOpen)
                     {
@@ -376,6 +383,7 @@ namespace ABSClient.ViewModels
             heartBeatTimer.Tick += new EventHandler(async (s, o) => {
                 Task.Factory.StartNew(() =>
                 {
+                    lock (SerialPortUtil.locker)
                     try
                     {
                         if (isConnected == false || SerialPortUtil.connect == null)
@@ -442,6 +450,7 @@ namespace ABSClient.ViewModels
                     {
                         Console.WriteLine("设备连接异常" + e.Message);
                         Console.WriteLine("设备连接异常分析" + e.StackTrace);
+                        isConnected = false;
                         return;
                     }
                     // 先尝试连接
@@ -454,7 +463,7 @@ namespace ABSClient.ViewModels
                         byte[] pdat = { 0xCA, 0xA5 };
                         SerialPortUtil.sendCommand(cid, pdat);
                         byte[] recv = SerialPortUtil.readConnectAnswerCommon();
-                        if (recv != null && recv.Length > 0)
+                        if (recv != null && recv.Length > 3)
                         {
                             // 通讯成功
                             if (recv[1] == 0xDA && recv[2] == 0xAA && recv[3] == 0x55)
@@ -474,7 +483,7 @@ namespace ABSClient.ViewModels
                                 recv = SerialPortUtil.readAnswerCommon();
                                 System.Console.WriteLine("版本回复:" + SerialPortUtil.bytesToHexString(recv));
                                 SerialPortUtil.ready = true;
-                                if (recv != null && recv.Length > 0 && recv[2] == 0x8C)
+                                if (recv != null && recv.Length > 6 && recv[2] == 0x8C)
                                 {
                                     byte sysCodeTemp = recv[3];
                                     switch (sysCodeTemp)
@@ -513,6 +522,7 @@ namespace ABSClient.ViewModels
                             // 通讯失败
                             Console.WriteLine("没有响应");
                             com.Close();
+                            isConnected = false;
                         }
                     }
                     else
@@ -554,6 +564,7 @@ namespace ABSClient.ViewModels
                 }
                 byte cid = 0x18;
                 byte[] pdat = { 0x02, 0xFF, 0xFF };
+                lock (SerialPortUtil.locker)
                 if (isConnected)
                 {
                     SerialPortUtil.sendCommand(cid, pdat);
@@ -561,7 +572,7 @@ namespace ABSClient.ViewModels
                     byte[] recv = SerialPortUtil.readAnswerCommon();
                     SerialPortUtil.ready = true;
                     System.Console.WriteLine("get error:" + SerialPortUtil.bytesToHexString(recv));
-                    if (recv != null && recv.Length > 0 && recv[1] == 0x58)
+                    if (recv != null && recv.Length > 2 && recv.Length > recv[2] * 3 + 2 && recv[1] == 0x58)
                     {
                         if (recv[2] > 0)
                         {
@@ -643,10 +654,13 @@ namespace ABSClient.ViewModels
                 }
                 byte cid = 0x14;
                 byte[] pdat = { 0xFF, 0xFF };
-                SerialPortUtil.sendCommand(cid, pdat);
-                SerialPortUtil.ready = false;
-                byte[] recv = SerialPortUtil.readAnswerCommon();
-                SerialPortUtil.ready = true;
+                lock (SerialPortUtil.locker)
+                {
+                    SerialPortUtil.sendCommand(cid, pdat);
+                    SerialPortUtil.ready = false;
+                    byte[] recv = SerialPortUtil.readAnswerCommon();
+                    SerialPortUtil.ready = true;
+                }
                 getErrorCommand.Execute();// 及时刷新
             });
             // 定时器刷新

@@ -16,6 +16,9 @@ namespace ABSClient.utils
 
         public static bool ready = true;
 
+        // 一次发送和读取响应期间占用串口，避免后台任务之间的收发混在一起
+        public static readonly object locker = new object();
+
 
         public static byte[] sendCommand(byte commandId, byte[] content)
         {
