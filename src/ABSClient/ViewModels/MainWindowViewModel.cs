@@ -204,9 +204,9 @@ namespace ABSClient.ViewModels
                                     int minSensorTemp = recv[3 + 12 + i * 4] * 20;
                                     int maxLeftSensorTemp = recv[3 + 12 + i * 4 + 1] * 20;
                                     SpeedItems.Add(getMeasureAxlePosition(i) + getLeftWheelSensorMaxVoltage() + maxLeftSensorTemp + getMeasureVoltageTxt() + minSensorTemp + "mV。");
-                                    int maxRightSensorTemp = recv[3 + 12 + i * 4 + 2] * 20;
-                                    int minRightSensorTemp = recv[3 + 12 + i * 4 + 3] * 20;
-                                    SpeedItems.Add(getMeasureAxlePosition(i) + getRightWheelSensorMaxVoltage() + minRightSensorTemp + getMeasureVoltageTxt() + maxRightSensorTemp + "mV。");
+                                    int minRightSensorTemp = recv[3 + 12 + i * 4 + 2] * 20;
+                                    int maxRightSensorTemp = recv[3 + 12 + i * 4 + 3] * 20;
+                                    SpeedItems.Add(getMeasureAxlePosition(i) + getRightWheelSensorMaxVoltage() + maxRightSensorTemp + getMeasureVoltageTxt() + minRightSensorTemp + "mV。");
                                 }
                                 // ecu电源
                                 double ecuPowerTemp = recv[3 + 12 + 12] * 0.141;
@@ -344,9 +344,9 @@ namespace ABSClient.ViewModels
                                         int minSensorTemp = recv[3 + 12 + i * 4] * 20;
                                         int maxLeftSensorTemp = recv[3 + 12 + i * 4 + 1] * 20;
                                         SpeedItems.Add(getMeasureAxlePosition(i) + getLeftWheelSensorMaxVoltage() + maxLeftSensorTemp + getMeasureVoltageTxt() + minSensorTemp + "mV。");
-                                        int maxRightSensorTemp = recv[3 + 12 + i * 4 + 2] * 20;
-                                        int minRightSensorTemp = recv[3 + 12 + i * 4 + 3] * 20;
-                                        SpeedItems.Add(getMeasureAxlePosition(i) + getRightWheelSensorMaxVoltage() + minRightSensorTemp + getMeasureVoltageTxt() + maxRightSensorTemp + "mV。");
+                                        int minRightSensorTemp = recv[3 + 12 + i * 4 + 2] * 20;
+                                        int maxRightSensorTemp = recv[3 + 12 + i * 4 + 3] * 20;
+                                        SpeedItems.Add(getMeasureAxlePosition(i) + getRightWheelSensorMaxVoltage() + maxRightSensorTemp + getMeasureVoltageTxt() + minRightSensorTemp + "mV。");
                                     }
                                     // ecu电源
                                     double ecuPowerTemp = recv[3 + 12 + 12] * 0.141;
